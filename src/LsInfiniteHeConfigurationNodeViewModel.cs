@@ -2,7 +2,6 @@ using System;
 using PrisaDex.MCSPlatform.Interfaces;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.ViewModels;
-using PrisaDex.MLInfrastructure.Validation;
 
 namespace PrisaDex
 {

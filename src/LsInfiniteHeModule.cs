@@ -17,6 +17,14 @@ namespace PrisaDex
     {
         IContainerProvider container;
 
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            // ShowProperties navigates to the settings view by name, and the node editor to the
+            // node view.
+            containerRegistry.RegisterForNavigation<LsInfiniteHeSettingsView>();
+            containerRegistry.RegisterForNavigation<LsInfiniteHeConfigurationNodeView>();
+        }
+
         public void OnInitialized(IContainerProvider containerProvider)
         {
             container = containerProvider;

@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using MCSPlatformCommon.Settings;
 using System.Windows;
-using PrisaDex.MCSPlatform.Utilities.Views;
 using PrisaDex.MCSPlatform.Utilities.ViewModels;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Interfaces;

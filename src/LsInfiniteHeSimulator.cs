@@ -248,11 +248,11 @@ namespace PrisaDex
 				this.inTick = true;
 				if (this.State == this.fromState && this.stateTransitionStack.IsEmpty())
 				{
-					this.UpdateSteadyState();
+					UpdateSteadyState();
 				}
 				else
 				{
-					this.ContinueStateTransition();
+					ContinueStateTransition();
 				}
 			}
 			finally
