@@ -250,8 +250,9 @@ namespace PrisaDex
             }
 
             // A settle time of 0 produces an empty argument list, so the driver's default of 0
-            // applies and no settle wait is made. Example: 20.0 produces "20" in the script.
-            string settleTimeInSeconds = SettleTimeInSeconds > 0 ? SettleTimeInSeconds.ToString(CultureInfo.CurrentCulture) : string.Empty;
+            // applies and no settle wait is made. Example: 20.0 produces "20" in the script. The
+            // number is written invariant, so a comma-decimal culture can't split it in two.
+            string settleTimeInSeconds = SettleTimeInSeconds > 0 ? SettleTimeInSeconds.ToString(CultureInfo.InvariantCulture) : string.Empty;
 
             // ScriptFriendlyAddress makes the subroutine name unique per node. Example: Configure
             // LsInfiniteHe_<address>().
