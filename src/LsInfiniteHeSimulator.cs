@@ -199,13 +199,33 @@ namespace PrisaDex
 				this.stateTransitionStack.Clear();
 			}
 
+			InfiniteHeState previousFromState = this.fromState;
+			InfiniteHeState[] previousLegs = this.stateTransitionStack.ToArray();
+
 			// This must run before the push. It makes the current state the origin that the ramps
 			// start from, and it drops any legs left over from an earlier request.
 			UpdateFromState();
 			this.stateTransitionStack.Push(state);
 			// Intermediate legs are pushed in reverse order of travel, so the next Pop returns the
 			// first leg.
-			CheckForValidTransitionAndSetTransitionStack();
+			try
+			{
+				CheckForValidTransitionAndSetTransitionStack();
+			}
+			catch (System.InvalidOperationException)
+			{
+				// A rejected request leaves the simulator as it was: the origin and the legs of an
+				// earlier request come back, and the rejected target is dropped.
+				this.fromState = previousFromState;
+				this.stateTransitionStack.Clear();
+				for (int i = previousLegs.Length - 1; i >= 0; i--)
+				{
+					this.stateTransitionStack.Push(previousLegs[i]);
+				}
+
+				throw;
+			}
+
 			this.State = this.stateTransitionStack.Pop();
 		}
 
