@@ -195,10 +195,10 @@ namespace PrisaDex
                 else
                 {
                     // The state response is a comma list: state, oper state, error state. Only the
-                    // second field, the oper state, is mapped onto InfiniteHeState.
+                    // first field, the state, is mapped onto InfiniteHeState.
                     string response = Query(StateQuery);
                     string[] splitStates = response.Split(',');
-                    return (InfiniteHeState)ScpiUtilities.ScpiConvert<int>(splitStates[1]);
+                    return (InfiniteHeState)ScpiUtilities.ScpiConvert<int>(splitStates[0]);
                 }
             }
         }
@@ -459,10 +459,13 @@ namespace PrisaDex
             ThrowIfNotConnected();
             if (IsSimulated)
             {
-                // The simulator is moved to warm-up before the exchange command is sent.
+                // The simulator has no sample exchange, so it is moved to warm-up instead.
                 StartWarmUp();
             }
-            Write(SampleExchangeCmd);
+            else
+            {
+                Write(SampleExchangeCmd);
+            }
         }
 
         /// <summary>
@@ -474,8 +477,10 @@ namespace PrisaDex
             {
                 if (Simulator == null)
                 {
-                    // The simulator is created once and reused across reconnects.
+                    // The simulator is created once and reused across reconnects, starting in the
+                    // settings' initial state.
                     Simulator = simulatorFactory();
+                    Simulator.ForceState(((LsInfiniteHeDriverSettings)Settings).SimulatorInitialState);
                 }
 
                 Simulator.Connected = true;
@@ -567,6 +572,8 @@ namespace PrisaDex
             // CancelLongRunningProcesses cancels this wait.
             using (var cancellationTokenSource = this.cancellationTokenSource = new CancellationTokenSource())
             {
+                action();
+
                 // Wait one cycle of the channel to refresh to read the actual state of the Infinite He system
                 // checking the channel cached on the driver could mean checking the state from before the user 
                 // requested a change instead of checking the new state. Waste the two seconds waiting instead of
@@ -574,9 +581,6 @@ namespace PrisaDex
                 const double waitTimeToRefreshChannels = 2d;
                 stateChangeWaiter.WaitUntilWaitTimeElapsed(waitTimeToRefreshChannels, cancellationTokenSource.Token);
 
-                // The command is sent only after the pre-wait, so that StateChannel no longer
-                // holds a value from before the change.
-                action();
                 stateChangeWaiter.WaitUntil(() =>
                 {
                     // This reads the cached channel value, not the instrument. It depends on the

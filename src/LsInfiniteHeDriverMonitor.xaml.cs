@@ -201,9 +201,9 @@ namespace PrisaDex
 
             State = lastState.GetDescription();
             monitorPaneTemplate.Status = State;
-            // Relies on enum ordering: every state declared after FaultStay is treated as a fault
-            // and shown through SetFault; any other state clears it.
-            if (lastState > InfiniteHeState.FaultStay)
+            // Relies on enum ordering: FaultStay and every state declared after it are treated as
+            // faults and shown through SetFault; any other state clears it.
+            if (lastState >= InfiniteHeState.FaultStay)
             {
                 monitorPaneTemplate.SetFault(lastState.GetDescription());
             }
