@@ -42,28 +42,21 @@ namespace MCSPlatformCommon.Interfaces
 
 namespace MCSPlatformCommon.DataFeed
 {
+    /// <summary>
+    /// One live value of a driver. The host's feed uses what the constructor describes; this
+    /// module reads only the value.
+    /// </summary>
     public class DataChannel : INotifyPropertyChanged
     {
         private object value;
 
         public DataChannel(string owner, string name, string description, DataType dataType, int refreshIntervalInMs)
         {
-            Owner = owner;
-            Name = name;
-            Description = description;
-            DataType = dataType;
-            RefreshIntervalInMs = refreshIntervalInMs;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public string Owner { get; }
-        public string Name { get; }
-        public string Description { get; }
-        public DataType DataType { get; }
-        public int RefreshIntervalInMs { get; }
         public bool IsDefault { get; set; }
-        public bool IsActive { get; private set; }
 
         public object Value
         {
@@ -75,17 +68,12 @@ namespace MCSPlatformCommon.DataFeed
             }
         }
 
-        public void UpdateCurrentValue(object newValue)
-        {
-            IsActive = true;
-            Value = newValue;
-        }
+        public void UpdateCurrentValue(object newValue) => Value = newValue;
 
-        public void SetInactiveAndClearValue()
-        {
-            IsActive = false;
-            Value = null;
-        }
+        /// <summary>
+        /// A disconnected driver's channel holds no value.
+        /// </summary>
+        public void SetInactiveAndClearValue() => Value = null;
     }
 
     public interface IDataFeedEngine

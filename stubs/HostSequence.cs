@@ -117,21 +117,12 @@ namespace PrisaDex.MCSPlatform.Sequence.Models
         public StepNodeInfo(Type nodeType, NodeCategory category, string name, string description, string group, string subGroup, object image)
         {
             NodeType = nodeType;
-            Category = category;
-            Name = name;
-            Description = description;
-            Group = group;
-            SubGroup = subGroup;
-            Image = image;
         }
 
+        /// <summary>
+        /// The node type that the editor creates; the rest is what its toolbox shows.
+        /// </summary>
         public Type NodeType { get; }
-        public NodeCategory Category { get; }
-        public string Name { get; }
-        public string Description { get; }
-        public string Group { get; }
-        public string SubGroup { get; }
-        public object Image { get; }
     }
 }
 
