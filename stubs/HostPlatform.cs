@@ -165,6 +165,7 @@ namespace MCSPlatformCommon.Communicators
         private TcpClient client;
         private StreamReader reader;
         private StreamWriter writer;
+        private readonly object exchange = new object();
 
         public void Open(DeviceSettings settings)
         {
@@ -188,12 +189,21 @@ namespace MCSPlatformCommon.Communicators
             client = null;
         }
 
-        public void Write(string command) => writer.WriteLine(command);
+        public void Write(string command)
+        {
+            lock (exchange)
+            {
+                writer.WriteLine(command);
+            }
+        }
 
         public string Query(string query)
         {
-            writer.WriteLine(query);
-            return reader.ReadLine();
+            lock (exchange)
+            {
+                writer.WriteLine(query);
+                return reader.ReadLine();
+            }
         }
     }
 }
