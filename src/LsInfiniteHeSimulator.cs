@@ -202,8 +202,8 @@ namespace PrisaDex
 			InfiniteHeState previousFromState = this.fromState;
 			InfiniteHeState[] previousLegs = this.stateTransitionStack.ToArray();
 
-			// This must run before the push. It makes the current state the origin that the ramps
-			// start from, and it drops any legs left over from an earlier request.
+			// This must run before the push. It makes the current state the request's origin, and
+			// it drops any legs left over from an earlier request.
 			UpdateFromState();
 			this.stateTransitionStack.Push(state);
 			// Intermediate legs are pushed in reverse order of travel, so the next Pop returns the
@@ -294,21 +294,20 @@ namespace PrisaDex
 			}
 
 			// fromState stays at the origin of the whole request until the last leg finishes.
-			// Every leg's ramp direction is therefore judged against the origin's values, not the
-			// previous leg's.
+			// Every leg's ramp starts from the current readings, so a later leg, or a request made
+			// while a ramp is still under way, moves on from where the values are.
 			void ContinueStateTransition()
 			{
 				SimulatedState state = this.SimulatedStates[this.State];
-				SimulatedState fromState = this.SimulatedStates[this.fromState];
 
 				// This flag is shared by all six values. A leg advances only on the tick when
 				// every value has reached its target.
 				bool complete = true;
 
-				// Steps toward the target and clamps at it. If the origin and target are equal, it
-				// returns the target at once. For example, a Standby to Cooldown first stage goes
-				// from 295 to 50 K in 245 / 2.5 = 98 ticks, about 24.5 s. Return pressure goes
-				// from 125000 to 3500 Pa in 157 ticks, since 121500 / 777 is about 156.4.
+				// Steps toward the target and clamps at it. If the current value and target are
+				// equal, it returns the target at once. For example, a Standby to Cooldown first
+				// stage goes from 295 to 50 K in 245 / 2.5 = 98 ticks, about 24.5 s. Return pressure
+				// goes from 125000 to 3500 Pa in 157 ticks, since 121500 / 777 is about 156.4.
 				double IncrementValue(double startingValue, double endingValue, double currentValue, double tickIncrement)
 				{
 					if (MathHelper.AreEqual(startingValue, endingValue))
@@ -347,17 +346,17 @@ namespace PrisaDex
 				// Noise is added after the step and stored, so the next step starts from the noisy
 				// value.
 				this.firstStageTemperature =
-					NoisyTemperature(IncrementValue(fromState.FirstStageTemperature, state.FirstStageTemperature, this.firstStageTemperature,
+					NoisyTemperature(IncrementValue(this.firstStageTemperature, state.FirstStageTemperature, this.firstStageTemperature,
 						TemperatureRampDegreesPerTick));
 				this.secondStageTemperature =
-					NoisyTemperature(IncrementValue(fromState.SecondStageTemperature, state.SecondStageTemperature, this.secondStageTemperature,
+					NoisyTemperature(IncrementValue(this.secondStageTemperature, state.SecondStageTemperature, this.secondStageTemperature,
 						TemperatureRampDegreesPerTick));
-				this.ReturnPressure = NoisyPressure(IncrementValue(fromState.ReturnPressure, state.ReturnPressure, this.ReturnPressure, PressureRampPascalsPerTick));
-				this.DumpPressure = NoisyPressure(IncrementValue(fromState.DumpPressure, state.DumpPressure, this.DumpPressure, PressureRampPascalsPerTick));
-				this.PumpSpeed = IncrementValue(fromState.PumpSpeed, state.PumpSpeed, this.PumpSpeed, PumpSpeedRampHzPerTick);
+				this.ReturnPressure = NoisyPressure(IncrementValue(this.ReturnPressure, state.ReturnPressure, this.ReturnPressure, PressureRampPascalsPerTick));
+				this.DumpPressure = NoisyPressure(IncrementValue(this.DumpPressure, state.DumpPressure, this.DumpPressure, PressureRampPascalsPerTick));
+				this.PumpSpeed = IncrementValue(this.PumpSpeed, state.PumpSpeed, this.PumpSpeed, PumpSpeedRampHzPerTick);
 				// The cast truncates, but the targets are whole numbers and the final value is
 				// clamped to the target, so the valve ends exactly on it.
-				this.NeedleValve = (int)IncrementValue(fromState.NeedleValve, state.NeedleValve, this.NeedleValve, NeedleValveDegreesPerTick);
+				this.NeedleValve = (int)IncrementValue(this.NeedleValve, state.NeedleValve, this.NeedleValve, NeedleValveDegreesPerTick);
 
 				if (complete)
 				{
