@@ -66,7 +66,7 @@ namespace PrisaDex
 
             // Each command is enabled only while connected and the last known state differs from
             // the one named in its predicate; predicates are re-evaluated only when the State
-            // channel changes.
+            // channel changes or the connection drops.
             warmupCommand = new DelegateCommand(StartWarmup, () => lastState.GetValueOrDefault() != InfiniteHeState.Standby && model.Connected);
             liquidCommand = new DelegateCommand(() => model.StartSupplyLiquid(), () => lastState.GetValueOrDefault() != InfiniteHeState.SupplyLiquid && model.Connected);
             gasCommand = new DelegateCommand(() => model.StartSupplyGas(), () => lastState.GetValueOrDefault() != InfiniteHeState.SupplyGas && model.Connected);
@@ -287,6 +287,10 @@ namespace PrisaDex
                 if (!model.Connected)
                 {
                     SetNotConnectedValues();
+                    warmupCommand.RaiseCanExecuteChanged();
+                    liquidCommand.RaiseCanExecuteChanged();
+                    gasCommand.RaiseCanExecuteChanged();
+                    sampleExchangeCommand.RaiseCanExecuteChanged();
                 }
             }
         }
