@@ -100,7 +100,6 @@ namespace PrisaDex
             DumpPressure = "--";
             PumpSpeed = "--";
             NeedleValvePosition = "--";
-            DumpPressure = "--";
             lastState = null;
 
             // A null property name tells WPF bindings that all properties changed, covering every
@@ -115,10 +114,10 @@ namespace PrisaDex
         {
             const string message = "The sample exchange process can take some time both for the warming " +
                                    "and to cool back  down to temperature.  \r\nDo you wish to continue?";
-            var rslt = monitorPaneTemplate.DialogService.ShowMessageBox(monitorPaneTemplate.Owner, message,
+            var result = monitorPaneTemplate.DialogService.ShowMessageBox(monitorPaneTemplate.Owner, message,
                 MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
             // Only an explicit No cancels; any other result proceeds.
-            if (rslt == MessageBoxResult.No)
+            if (result == MessageBoxResult.No)
             {
                 return;
             }
@@ -131,15 +130,14 @@ namespace PrisaDex
             // Guard for a missing driver; without it the indexer calls below would throw.
             if (model == null)   return;
 
-            // These keys must match the driver's channel names exactly, or the indexer lookup
-            // fails.
-            model.DataChannels["State"].AddWeakPropertyChangedHandler(StateDataChannel_PropertyChanged);
-            model.DataChannels["FirstStageTemperature"].AddWeakPropertyChangedHandler(FirstStageDataChannel_PropertyChanged);
-            model.DataChannels["SecondStageTemperature"].AddWeakPropertyChangedHandler(SecondStageDataChannel_PropertyChanged);
-            model.DataChannels["ReturnPressure"].AddWeakPropertyChangedHandler(ReturnDataChannel_PropertyChanged);
-            model.DataChannels["DumpPressure"].AddWeakPropertyChangedHandler(DumpDataChannel_PropertyChanged);
-            model.DataChannels["PumpSpeed"].AddWeakPropertyChangedHandler(PumpSpeedDataChannel_PropertyChanged);
-            model.DataChannels["NeedleValve"].AddWeakPropertyChangedHandler(NeedleDataChannel_PropertyChanged);
+            // The driver's channel-name constants are the keys of its DataChannels.
+            model.DataChannels[LsInfiniteHeDriver.StateChannelName].AddWeakPropertyChangedHandler(StateDataChannel_PropertyChanged);
+            model.DataChannels[LsInfiniteHeDriver.FirstStageTemperatureChannelName].AddWeakPropertyChangedHandler(FirstStageDataChannel_PropertyChanged);
+            model.DataChannels[LsInfiniteHeDriver.SecondStageTemperatureChannelName].AddWeakPropertyChangedHandler(SecondStageDataChannel_PropertyChanged);
+            model.DataChannels[LsInfiniteHeDriver.ReturnPressureChannelName].AddWeakPropertyChangedHandler(ReturnDataChannel_PropertyChanged);
+            model.DataChannels[LsInfiniteHeDriver.DumpPressureChannelName].AddWeakPropertyChangedHandler(DumpDataChannel_PropertyChanged);
+            model.DataChannels[LsInfiniteHeDriver.PumpSpeedChannelName].AddWeakPropertyChangedHandler(PumpSpeedDataChannel_PropertyChanged);
+            model.DataChannels[LsInfiniteHeDriver.NeedleValveChannelName].AddWeakPropertyChangedHandler(NeedleDataChannel_PropertyChanged);
         }
 
         /// <summary>
@@ -149,9 +147,9 @@ namespace PrisaDex
         {
             const string message = "The warmup process can take some time both for the warming and to cool back " +
                                    " down to temperature.  \r\nDo you wish to continue?";
-            var rslt = monitorPaneTemplate.DialogService.ShowMessageBox(monitorPaneTemplate.Owner, message,
+            var result = monitorPaneTemplate.DialogService.ShowMessageBox(monitorPaneTemplate.Owner, message,
                 MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
-            if (rslt == MessageBoxResult.No)
+            if (result == MessageBoxResult.No)
             {
                 return;
             }
