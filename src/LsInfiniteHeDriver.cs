@@ -133,7 +133,7 @@ namespace PrisaDex
             stateChangeWaiter = waiter;
             this.logger = logger;
 
-            DriverName = "LsInfiniteHe";
+            DriverName = LsInfiniteHeDriverSettings.DriverName;
             Description = "Monitor and control the PrisaDex Infinite Helium cooling system.";
             // Reports the driver assembly's version, or null if it cannot be read.
             Version = Assembly.GetAssembly(GetType())?.GetName().Version?.ToString();
@@ -153,7 +153,7 @@ namespace PrisaDex
         /// <summary>
         /// The friendly name of the instrument driver.
         /// </summary>
-        public override string FriendlyName => "PrisaDex Infinite Helium";
+        public override string FriendlyName => LsInfiniteHeDriverSettings.DriverDisplayName;
 
         /// <summary>
         /// The PrisaDex Infinite Helium simulator object used when the driver is running in simulation mode.
@@ -220,7 +220,7 @@ namespace PrisaDex
                 {
                     // Channel 1 is the first stage. TemperatureReadingQuery documents the channel
                     // numbers.
-                    string response = Query("KRDG? 1");
+                    string response = Query($"{TemperatureReadingQuery} 1");
                     return ParseTemperature(response);
                 }
             }
@@ -241,7 +241,7 @@ namespace PrisaDex
                 }
                 else
                 {
-                    string response = Query("KRDG? 2");
+                    string response = Query($"{TemperatureReadingQuery} 2");
                     return ParseTemperature(response);
                 }
             }
@@ -264,7 +264,7 @@ namespace PrisaDex
                 {
                     // Pressure channel 1 is return and channel 2 is dump, as PressureQuery
                     // documents.
-                    string responseString = Query("PR? 1");
+                    string responseString = Query($"{PressureQuery} 1");
                     return ScpiUtilities.ScpiConvert<double>(responseString);
                 }
             }
@@ -285,7 +285,7 @@ namespace PrisaDex
                 }
                 else
                 {
-                    string responseString = Query("PR? 2");
+                    string responseString = Query($"{PressureQuery} 2");
                     return ScpiUtilities.ScpiConvert<double>(responseString);
                 }
             }
