@@ -14,7 +14,7 @@ namespace PrisaDex
 		public const double PumpSpeedRampHzPerTick = 83;
 		public const int NeedleValveDegreesPerTick = 77;
 
-		private static readonly System.Random RandomGenerator = new System.Random();
+		private static readonly Random RandomGenerator = new Random();
 		private static readonly object RandomLock = new object();
 
 		private readonly ITimer simulatorTimer;
@@ -131,7 +131,7 @@ namespace PrisaDex
 								this.stateTransitionStack.Push(InfiniteHeState.Cooldown);
 								break;
 							default:
-								throw new System.InvalidOperationException($"Cannot transition from {this.State} to {state}");
+								throw new InvalidOperationException($"Cannot transition from {this.State} to {state}");
 						}
 
 						break;
@@ -149,7 +149,7 @@ namespace PrisaDex
 								this.stateTransitionStack.Push(InfiniteHeState.CollectGas);
 								break;
 							default:
-								throw new System.InvalidOperationException($"Cannot transition from {this.fromState} to {state}");
+								throw new InvalidOperationException($"Cannot transition from {this.fromState} to {state}");
 						}
 
 						break;
@@ -165,7 +165,7 @@ namespace PrisaDex
 								this.stateTransitionStack.Push(InfiniteHeState.WarmUp);
 								break;
 							default:
-								throw new System.InvalidOperationException($"Cannot transition from {this.State} to {state}");
+								throw new InvalidOperationException($"Cannot transition from {this.State} to {state}");
 						}
 
 						break;
@@ -181,7 +181,7 @@ namespace PrisaDex
 								this.stateTransitionStack.Push(InfiniteHeState.WarmUp);
 								break;
 							default:
-								throw new System.InvalidOperationException($"Cannot transition from {this.State} to {state}");
+								throw new InvalidOperationException($"Cannot transition from {this.State} to {state}");
 						}
 
 						break;
@@ -189,7 +189,7 @@ namespace PrisaDex
 					// are handled above, so every other origin (Manual included) lands here.
 					// Leaving those states is only possible through ForceState.
 					default:
-						throw new System.InvalidOperationException($"Cannot transition directly to {state}");
+						throw new InvalidOperationException($"Cannot transition directly to {state}");
 				}
 			}
 
@@ -212,7 +212,7 @@ namespace PrisaDex
 			{
 				CheckForValidTransitionAndSetTransitionStack();
 			}
-			catch (System.InvalidOperationException)
+			catch (InvalidOperationException)
 			{
 				// A rejected request leaves the simulator as it was: the origin and the legs of an
 				// earlier request come back, and the rejected target is dropped.
@@ -254,7 +254,7 @@ namespace PrisaDex
 			return basePressure + noise;
 		}
 
-		private void SimulatorTimer_Tick(object? sender, EventArgs e)
+		private void SimulatorTimer_Tick(object sender, EventArgs e)
 		{
 			// Skips a tick that arrives while one is still running, so a transition is never
 			// stepped twice at once.
@@ -398,7 +398,7 @@ namespace PrisaDex
 		}
 	}
 
-	[ScriptableAttribute]
+	[Scriptable]
 	public enum InfiniteHeState
 	{
 		Standby = 2,
