@@ -13,7 +13,7 @@ using Prism.Regions;
 namespace PrisaDex
 {
     /// <summary>
-    /// Interaction logic for LsInfiniteHeSettings.xaml
+    /// Interaction logic for LsInfiniteHeSettingsView.xaml
     /// </summary>
     public partial class LsInfiniteHeSettingsView : UserControl
     {
